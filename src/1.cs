@@ -48,17 +48,15 @@ namespace myNTPTime
                 return;
             }
 
-            // These header fields stay at their defaults, and the decode helpers are never called
-            // for them in this method.
-            stratum = 0;
-            precisionMS = 0;
-            rootDelay = 0;
-            precision = 0;
-            leapIndicator = string.Empty;
-            mode = string.Empty;
-            referenceID = string.Empty;
-            referenceHostname = string.Empty;
-            stratumDescription = string.Empty;
+            stratum = Stratum(ntpData);
+            precision = Precision(ntpData);
+            precisionMS = PrecisionMS(precision);
+            rootDelay = RootDelay(ntpData);
+            leapIndicator = LeapIndicator(ntpData);
+            mode = Mode(ntpData);
+            referenceID = ReferenceID(ntpData);
+            referenceHostname = ReferenceHostname(referenceID);
+            stratumDescription = StratumDescription(stratum);
 
             Console.Write("Local: ");
             currentTime = CurrentTime(ntpData);
@@ -66,7 +64,6 @@ namespace myNTPTime
             Console.Write("; UTC: ");
             Console.Write(currentTime);
 
-            // The anonymous object gathers every field, but it is neither printed nor returned.
             var result = new
             {
                 Computer = computer,
@@ -82,6 +79,7 @@ namespace myNTPTime
                 RootDelay = rootDelay,
                 StratumDescription = stratumDescription
             };
+            Console.WriteLine("\n{0}\n", result);
         }
 
         /// <summary>
@@ -509,9 +507,11 @@ namespace myNTPTime
         static void Main(string[] args)
         {
             NTPTimeSource c = new NTPTimeSource();
-            // The server name printed here is a literal string. Changing Computer does not change
-            // this label.
-            Console.Write("time.corp.example--> ");
+            if (args.Length > 0)
+            {
+                c.Computer = args[0];
+            }
+            Console.Write(c.Computer + "--> ");
             c.ProcessRecord();
         }
     }

@@ -10,7 +10,7 @@ pid="$dir/chronyd.pid"
 if [ -s "$pid" ] && kill -0 "$(cat "$pid")" 2>/dev/null; then
   exit 0
 fi
-if ! command -v chronyd >/dev/null && [ ! -x /usr/sbin/chronyd ]; then
+if [ ! -x /usr/sbin/chronyd ]; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y chrony
 fi

@@ -6,10 +6,6 @@ namespace myNTPTime
 {
     class NTPTimeSource
     {
-        /// <summary>
-        /// Response is never read or written in this class.
-        /// </summary>
-        static string Response = "";
         string computer = "time.corp.example";
         public string Computer
         {

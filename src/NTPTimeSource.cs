@@ -22,10 +22,7 @@ namespace myNTPTime
         /// </summary>
         public void ProcessRecord()
         {
-            byte[] ntpData = new byte[48];
-            // This first byte is overwritten because GetNTP builds and returns its own request
-            // buffer.
-            ntpData[0] = 0x1B;
+            byte[] ntpData;
             byte stratum;
             DateTime currentTime;
             double precisionMS, rootDelay;
@@ -111,10 +108,6 @@ namespace myNTPTime
                 // the returned array contains the server's fields. If no reply arrives within
                 // ReceiveTimeout, a SocketException is thrown after the 3000 ms wait.
                 socket.Receive(ntpData);
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {

@@ -242,29 +242,29 @@ namespace myNTPTime
         /// <returns></returns>
         private static string ReferenceID(byte[] ntpData)
         {
-            byte nextByte = ntpData[1];
+            byte stratum = ntpData[1];
             string rID = string.Empty;
             // The bits masked out here are the version bits (3 to 5), the same value VersionNumber
-            // returns, even though the variable is named mode.
-            byte mode = (byte)((ntpData[0] & 0x38) >> 3);
+            // returns.
+            byte version = (byte)((ntpData[0] & 0x38) >> 3);
 
             // Byte 1 is the stratum. At stratum 1, bytes 12 to 15 are read as four ASCII
             // characters. At strata 2 to 15 they are written as a dotted IPv4 address when the
             // version bits equal 3.
-            if (nextByte == 0)
+            if (stratum == 0)
             {
                 rID = "Stratum 0";
             }
-            else if (nextByte == 1)
+            else if (stratum == 1)
             {
                 rID += ((char)ntpData[12]);
                 rID += ((char)ntpData[13]);
                 rID += ((char)ntpData[14]);
                 rID += ((char)ntpData[15]);
             }
-            else if (nextByte >= 2 && nextByte <= 15)
+            else if (stratum >= 2 && stratum <= 15)
             {
-                switch (mode)
+                switch (version)
                 {
                     case 3:
                         rID += ntpData[12] + ".";
@@ -275,7 +275,6 @@ namespace myNTPTime
 
                     case 4:
                         // For version 4 the reference ID is left as an empty string.
-                        rID = (rID += "");
                         break;
 
                     default:
@@ -283,13 +282,13 @@ namespace myNTPTime
                         break;
                 }
             }
-            else  if (nextByte <= 255)
+            else  if (stratum <= 255)
             {
                 rID = "Stratum 16-255";
             } 
             else 
             {
-                    rID = "unknown. Stratum was \"" + nextByte + "\"";
+                    rID = "unknown. Stratum was \"" + stratum + "\"";
             }
             return rID;
         }

@@ -186,7 +186,7 @@ namespace myNTPTime
         {
             // Byte 3 is a signed exponent. The cast through sbyte keeps negative values, so 0xEC
             // becomes -20 instead of 236.
-            return (int)((sbyte)ntpData[3]);
+            return (sbyte)ntpData[3];
         }
 
         /// <summary>
@@ -431,8 +431,8 @@ namespace myNTPTime
             // BitConverter reads in host order, so on a little-endian machine each big-endian half
             // comes out byte-reversed until SwapEndianness runs. The transmit timestamp spans
             // bytes 40 to 47, integer part first and fraction second.
-            ulong intPart = (ulong)BitConverter.ToUInt32(ntpData, 40);
-            ulong fractPart = (ulong)BitConverter.ToUInt32(ntpData, 44);
+            ulong intPart = BitConverter.ToUInt32(ntpData, 40);
+            ulong fractPart = BitConverter.ToUInt32(ntpData, 44);
 
             intPart = SwapEndianness(intPart);
             fractPart = SwapEndianness(fractPart);
@@ -443,9 +443,7 @@ namespace myNTPTime
             var milliseconds = (intPart * 1000ul) + ((fractPart * 1000ul) / 0x100000000ul);
 
             //**UTC** time
-            DateTime networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds((long)milliseconds);
-
-            return networkDateTime;
+            return new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds);
         }
 
         /// <summary>
@@ -458,8 +456,8 @@ namespace myNTPTime
         {
             // The reference timestamp sits at bytes 16 to 23 and is decoded exactly like the
             // transmit timestamp in CurrentTime.
-            ulong intPart = (ulong)BitConverter.ToUInt32(ntpData, 16);
-            ulong fractPart = (ulong)BitConverter.ToUInt32(ntpData, 20);
+            ulong intPart = BitConverter.ToUInt32(ntpData, 16);
+            ulong fractPart = BitConverter.ToUInt32(ntpData, 20);
 
             intPart = SwapEndianness(intPart);
             fractPart = SwapEndianness(fractPart);
@@ -467,9 +465,7 @@ namespace myNTPTime
             var milliseconds = (intPart * 1000ul) + ((fractPart * 1000ul) / 0x100000000ul);
 
             //**UTC** time
-            DateTime networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds((long)milliseconds);
-
-            return networkDateTime;
+            return new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds);
         }
 
         /// <summary>

@@ -199,7 +199,7 @@ namespace myNTPTime
         {
             // A precision of -10 gives 2^-10 * 1000, about 0.977 ms, and -20 gives about 0.000954
             // ms.
-            return System.Math.Pow(2, precision) * 1000;
+            return Math.Pow(2, precision) * 1000;
         }
 
         /// <summary>
